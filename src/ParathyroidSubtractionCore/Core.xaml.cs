@@ -330,7 +330,7 @@ namespace ParathyroidSubtractionCore
             // The Mat wraps the last cached array, which is the latest result. Smoothing is
             // therefore cumulative, and the image size is taken from panel 2 even when the target
             // is the subtraction image.
-            Mat matSource = new Mat(nRow, nColumn, ePixelType4CV, pixels, 0);
+            Mat matSource = Mat.FromPixelData(nRow, nColumn, ePixelType4CV, pixels, 0);
             Mat matTarget = new Mat();
             switch(m_eSmoothingAlgorithm)
             {

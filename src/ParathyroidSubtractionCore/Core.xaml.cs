@@ -349,8 +349,13 @@ namespace ParathyroidSubtractionCore
             if(convertSucceed)
             {
                 // Each successful result is pushed onto the cache, forming an undo stack. The
-                // first entry is the unfiltered image.
+                // first entry is the unfiltered image and stays; past the bound the oldest
+                // smoothed entry goes.
                 listT.Add(pResult);
+                while (listT.Count > ParaSubConstants.MAX_NUM_OF_CACHES_4_SMOOTHING)
+                {
+                    listT.RemoveAt(1);
+                }
                 NovelInstance inst4SY = m_listDrawingController[m_nSmoothingTarget]?.GetDrawingObject() as NovelInstance;
                 inst4SY.SetPixelData(pResult);
                 (m_listDrawingController[m_nSmoothingTarget] as NovelImageController).FitView();
@@ -454,7 +459,7 @@ namespace ParathyroidSubtractionCore
             int nRow = 0;
             inst?.GetCurrentImage(m_listDrawingController[3])?.GetImageSize(ref nColumn, ref nRow);
 
-            T[] pixelTh = listThyroid[0];
+            T[] pixelTh = listThyroid[listThyroid.Count - 1];
             T[] pResult = new T[pixelTh.Length];
 
             if (roi4T == null || roi4P == null)
@@ -590,8 +595,7 @@ namespace ParathyroidSubtractionCore
                 for (int i = 0; i < pixelTh.Length; ++i)
                 {
                     // The subtraction is the scaled second image times the user coefficient, minus
-                    // the original first image. Only listThyroid[0] is used, so smoothing applied
-                    // to the thyroid cache does not affect the subtraction.
+                    // the first image as last smoothed, the newest entry of listThyroid.
                     double val = Convert.ToDouble(Parathyroid[i]) * ratio * m_dParaSunCof - Convert.ToDouble(pixelTh[i]);
                     if (val < minVal)
                     {

@@ -89,16 +89,17 @@ namespace ParathyroidSubtractionCore
                         {
                             m_listDrawingController[0].SetDrawingObject(activity.Instance1st);
                             m_listDrawingController[1].SetDrawingObject(activity.Instance2nd);
-                            m_listDrawingController[2].SetDrawingObject(activity.Instance1st);
                             m_listDrawingController[3].SetDrawingObject(activity.Instance2nd);
 
                             NovelInstance instThyroid = new NovelInstance("1st");
                             NovelInstance instParathyroid = new NovelInstance("2nd");
-                            // Pixel caches are taken from copies so filtering does not alter the
-                            // activity's source instances. The pixel type is read from the first
-                            // image only, and the second is assumed to match.
+                            // The first subtraction panel and the pixel caches are taken from
+                            // copies so filtering does not alter the activity's source instances.
+                            // The pixel type is read from the first image only, and the second is
+                            // assumed to match.
                             instThyroid.Copy(activity.Instance1st);
                             instParathyroid.Copy(activity.Instance2nd);
+                            m_listDrawingController[2].SetDrawingObject(instThyroid);
 
                             if (activity.Instance1st.IsSigned())
                             {
@@ -346,6 +347,8 @@ namespace ParathyroidSubtractionCore
                     break;
             }
             bool convertSucceed = matTarget.GetArray(out pResult);
+            matSource.Dispose();
+            matTarget.Dispose();
             if(convertSucceed)
             {
                 // Each successful result is pushed onto the cache, forming an undo stack. The
@@ -622,6 +625,8 @@ namespace ParathyroidSubtractionCore
         {
             NovelImageObject image4Th = (m_listDrawingController[2] as NovelImageController)?.GetCurrentImage();
             NovelImageObject image4P = (m_listDrawingController[3] as NovelImageController)?.GetCurrentImage();
+            if (image4Th == null || image4P == null)
+                return;
             NovelAnnoObject anno4Th = null;
             NovelAnnoObject anno4P = null;
             // Region scaling is used only when both images hold the same nonzero number of

@@ -27,7 +27,7 @@ namespace ParathyroidSubtractionCore
             InitializeComponent();
             DataContext = this;
             Panel[] targetPanels = new Panel[] { ImagePreviewPanel0 , ImagePreviewPanel1, ParaSubPanel0, ParaSubPanel1, ParaSubPanel2 };
-            for (int i = 0; i < 5; ++i)
+            for (int i = 0; i < targetPanels.Length; ++i)
             {
                 // A failed window or controller creation skips that panel, which would shift the
                 // indices of later panels in the lists.
@@ -388,7 +388,7 @@ namespace ParathyroidSubtractionCore
             switch (m_ePixelType)
             {
                 case NMPixelType.signed_single_byte:
-                    doSmoothing<sbyte>(ref listIn, -128, SByte.MaxValue, MatType.CV_8SC1);
+                    doSmoothing<sbyte>(ref listIn, SByte.MinValue, SByte.MaxValue, MatType.CV_8SC1);
                     break;
                 case NMPixelType.unsigned_single_byte:
                     doSmoothing<byte>(ref listIn, 0, Byte.MaxValue, MatType.CV_8UC1);
@@ -708,7 +708,7 @@ namespace ParathyroidSubtractionCore
             // Degrees are converted to radians using only the change since the last value. Each
             // event rotates the current region incrementally, so a value moving from 10 to 30
             // rotates the region by 20 degrees.
-            double angle = 3.141592653589793 * (newValue - oldValue) / 180;
+            double angle = Math.PI * (newValue - oldValue) / 180;
 
             //rotation and remove empty space
 

@@ -201,7 +201,7 @@ namespace ParathyroidSubtractionCore
             Panel[] objsInPanel = new Panel[] { ImagePreviewPanel0, ImagePreviewPanel1, ParaSubPanel0, ParaSubPanel1, ParaSubPanel2 };
             for (int i = 0; i < m_listDrawWnd.Count; ++i)
             {
-                INovelGeneralDrawingWnd drawWnd = m_listDrawWnd[i] as INovelGeneralDrawingWnd;
+                INovelGeneralDrawingWnd drawWnd = m_listDrawWnd[i];
                 if (drawWnd != null)
                 {
                     drawWnd.MoveDrawingWnd(0, 0, objsInPanel[i].RenderSize.Width, objsInPanel[i].RenderSize.Height);
@@ -223,7 +223,7 @@ namespace ParathyroidSubtractionCore
             Panel[] objsInPanel = new Panel[] { ImagePreviewPanel0, ImagePreviewPanel1, ParaSubPanel0, ParaSubPanel1, ParaSubPanel2 };
             for (int i = start; i < m_listDrawWnd.Count; ++i)
             {
-                INovelGeneralDrawingWnd drawWnd = m_listDrawWnd[i] as INovelGeneralDrawingWnd;
+                INovelGeneralDrawingWnd drawWnd = m_listDrawWnd[i];
                 if (drawWnd != null)
                 {
                     drawWnd.MoveDrawingWnd(0, 0, objsInPanel[i].RenderSize.Width, objsInPanel[i].RenderSize.Height);
@@ -238,7 +238,7 @@ namespace ParathyroidSubtractionCore
             Panel[] objsInPanel = new Panel[] { ImagePreviewPanel0, ImagePreviewPanel1, ParaSubPanel0, ParaSubPanel1, ParaSubPanel2 };
             for (int i = start; i < m_listDrawWnd.Count; ++i)
             {
-                INovelGeneralDrawingWnd drawWnd = m_listDrawWnd[i] as INovelGeneralDrawingWnd;
+                INovelGeneralDrawingWnd drawWnd = m_listDrawWnd[i];
                 if (drawWnd != null)
                 {
                     drawWnd.MoveDrawingWnd(0, 0, objsInPanel[i].RenderSize.Width, objsInPanel[i].RenderSize.Height);
@@ -319,10 +319,10 @@ namespace ParathyroidSubtractionCore
             List<T[]> listT = listIn as List<T[]>;
             if (listT == null || listT.Count == 0)
                 return;
-            T[] pixels = listT[listT.Count - 1] as T[];
+            T[] pixels = listT[listT.Count - 1];
             if (pixels == null)
                 return;
-            T[] pResult = new T[pixels.Length];
+            T[] pResult;
             NovelInstance inst = m_listDrawingController[2]?.GetDrawingObject() as NovelInstance;
             int nColumn = 0;
             int nRow = 0;
@@ -460,7 +460,7 @@ namespace ParathyroidSubtractionCore
 
             int nColumn = 0;
             int nRow = 0;
-            inst?.GetCurrentImage(m_listDrawingController[3])?.GetImageSize(ref nColumn, ref nRow);
+            inst.GetCurrentImage(m_listDrawingController[3])?.GetImageSize(ref nColumn, ref nRow);
 
             T[] pixelTh = listThyroid[listThyroid.Count - 1];
             T[] pResult = new T[pixelTh.Length];
@@ -522,7 +522,7 @@ namespace ParathyroidSubtractionCore
                     {
                         // Only pixels inside the drawn region count toward the sum. The bounding
                         // box just limits how many points are tested.
-                        if (roi4T.PtInAnno(new System.Windows.Point(j, i)))
+                        if (roi4T.PtInAnno(new Point(j, i)))
                         {
                             fSumTh += Convert.ToDouble(pixelTh[i * nColumn + j]);
                             countTh++;
@@ -554,7 +554,7 @@ namespace ParathyroidSubtractionCore
                 {
                     for (int j = colStart; j < colEnd; ++j)
                     {
-                        if (roi4P.PtInAnno(new System.Windows.Point(j, i)))
+                        if (roi4P.PtInAnno(new Point(j, i)))
                         {
                             fSumP += Convert.ToDouble(Parathyroid[i * nColumn + j]);
                             countP++;
@@ -701,7 +701,7 @@ namespace ParathyroidSubtractionCore
         private void onRotationAngleChanged(object sender, RoutedEventArgs e)
         {
             RoutedPropertyChangedEventArgs<object> val = e as RoutedPropertyChangedEventArgs<object>;
-            if (val?.OldValue == null || val?.NewValue == null)
+            if (val?.OldValue == null || val.NewValue == null)
                 return;
             double oldValue = (double)val.OldValue;
             double newValue = (double)val.NewValue;

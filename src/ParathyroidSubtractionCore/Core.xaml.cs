@@ -106,9 +106,9 @@ namespace ParathyroidSubtractionCore
                                 if (8 == activity.Instance1st.GetBitsStored() && 8 == activity.Instance1st.GetBitsAllocated())
                                 {
                                     m_ePixelType = NMPixelType.signed_single_byte;
-                                    List<sbyte[]> listSByte1 = new List<sbyte[]>();
-                                    listSByte1.Add(instThyroid.GetPixelData<sbyte>());
-                                    m_listCachedImage4Thyroid = listSByte1;
+                                    List<sbyte[]> listSByte = new List<sbyte[]>();
+                                    listSByte.Add(instThyroid.GetPixelData<sbyte>());
+                                    m_listCachedImage4Thyroid = listSByte;
                                     m_cachedImage4ParaThyroid = instParathyroid.GetPixelData<sbyte>();
                                 }
                                 else if (16 == activity.Instance1st.GetBitsStored() && 16 == activity.Instance1st.GetBitsAllocated())
@@ -359,8 +359,8 @@ namespace ParathyroidSubtractionCore
                 {
                     listT.RemoveAt(1);
                 }
-                NovelInstance inst4SY = m_listDrawingController[m_nSmoothingTarget]?.GetDrawingObject() as NovelInstance;
-                inst4SY.SetPixelData(pResult);
+                NovelInstance inst4Target = m_listDrawingController[m_nSmoothingTarget]?.GetDrawingObject() as NovelInstance;
+                inst4Target.SetPixelData(pResult);
                 (m_listDrawingController[m_nSmoothingTarget] as NovelImageController).FitView();
                 m_listDrawWnd[m_nSmoothingTarget].InvalidateDrawingWnd();
             }
@@ -408,8 +408,8 @@ namespace ParathyroidSubtractionCore
             if (listT != null && listT.Count > 1)
             {
                 listT.RemoveAt(listT.Count - 1);
-                NovelInstance inst4SY = m_listDrawingController[m_nSmoothingTarget]?.GetDrawingObject() as NovelInstance;
-                inst4SY.SetPixelData(listT[listT.Count - 1]);
+                NovelInstance inst4Target = m_listDrawingController[m_nSmoothingTarget]?.GetDrawingObject() as NovelInstance;
+                inst4Target.SetPixelData(listT[listT.Count - 1]);
                 (m_listDrawingController[m_nSmoothingTarget] as NovelImageController).FitView();
                 m_listDrawWnd[m_nSmoothingTarget].InvalidateDrawingWnd();
             }
@@ -445,10 +445,10 @@ namespace ParathyroidSubtractionCore
 
         private void doParaSubtraction<T>(ref NovelAnnoObject roi4T, ref NovelAnnoObject roi4P, double minVal, double maxVal  ) {
             NovelInstance inst = m_listDrawingController[3]?.GetDrawingObject() as NovelInstance;
-            List<T[]> listInt16 = new List<T[]>();
+            List<T[]> listResult = new List<T[]>();
             List<T[]> listThyroid = m_listCachedImage4Thyroid as List<T[]>;
-            T[] Parathyroid = m_cachedImage4ParaThyroid as T[];
-            if (inst == null || listThyroid == null || listThyroid.Count == 0 || Parathyroid == null)
+            T[] pixelP = m_cachedImage4ParaThyroid as T[];
+            if (inst == null || listThyroid == null || listThyroid.Count == 0 || pixelP == null)
                 return;
             //focus zoom
             double ratio = 1.0;
@@ -475,7 +475,7 @@ namespace ParathyroidSubtractionCore
                     for (int j = 0; j < nColumn; j++)
                     {
                         fSumTh += Convert.ToDouble(pixelTh[i * nColumn + j]);
-                        fSumP += Convert.ToDouble(Parathyroid[i * nColumn + j]);
+                        fSumP += Convert.ToDouble(pixelP[i * nColumn + j]);
                     }
                 }
                 // The global ratio matches total counts. Sums of 1,000,000 and 250,000 give 4.0,
@@ -556,7 +556,7 @@ namespace ParathyroidSubtractionCore
                     {
                         if (roi4P.PtInAnno(new Point(j, i)))
                         {
-                            fSumP += Convert.ToDouble(Parathyroid[i * nColumn + j]);
+                            fSumP += Convert.ToDouble(pixelP[i * nColumn + j]);
                             countP++;
                         }
                     }
@@ -599,7 +599,7 @@ namespace ParathyroidSubtractionCore
                 {
                     // The subtraction is the scaled second image times the user coefficient, minus
                     // the first image as last smoothed, the newest entry of listThyroid.
-                    double val = Convert.ToDouble(Parathyroid[i]) * ratio * m_dParaSunCof - Convert.ToDouble(pixelTh[i]);
+                    double val = Convert.ToDouble(pixelP[i]) * ratio * m_dParaSunCof - Convert.ToDouble(pixelTh[i]);
                     if (val < minVal)
                     {
                         val = minVal;
@@ -613,8 +613,8 @@ namespace ParathyroidSubtractionCore
                     pResult[i] = (T)Convert.ChangeType(val, typeof(T));
                 }
             }
-            listInt16.Add(pResult);
-            m_listCachedImage4Sub = listInt16;
+            listResult.Add(pResult);
+            m_listCachedImage4Sub = listResult;
             instResult.SetPixelData(pResult);
             activity.StudyParathyroidSub = instResult;
             m_listDrawingController[4].SetDrawingObject(activity.StudyParathyroidSub);
